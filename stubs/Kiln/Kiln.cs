@@ -165,7 +165,7 @@ public static class Host
         return Creatures.Create(rule == null ? null : CreatureVariants.Variants[rule.Variant], true);
     }
 
-    // The mods' pending ticks never come.
+    // Each mod's scheduler goes with it, so its pending ticks never come.
     public static void Unload()
     {
         foreach (Mod mod in _mods)
@@ -182,7 +182,7 @@ public static class Host
                     where subscribe != null && method.GetParameters()[0].ParameterType == e.GetType()
                     orderby subscribe.Priority
                     select (mod, method);
-        foreach (var (mod, method) in calls.ToList())
+        foreach (var (mod, method) in calls)
             method.Invoke(mod, [e]);
     }
 }
