@@ -84,9 +84,11 @@ public sealed class EliteVukahMod : Mod
                  $"view {_s.ViewRange} m), {_s.Chance:P0} of natural Vukah spawns; /creature registered");
 
         // The list pattern matches only an array of exactly three numbers; any other length spawns
-        // no demo. The task is not awaited, so OnLoad returns at once.
+        // no demo. The task is not awaited, so OnLoad returns at once; a failure is logged.
         if (_s.Demo is [var x, var y, var z])
-            _ = SpawnDemo(new WorldPosition(x, y, z));
+            _ = SpawnDemo(new WorldPosition(x, y, z)).ContinueWith(
+                t => Log.Warn($"elite-vukah: demo elite: {t.Exception!.InnerException!.Message}"),
+                TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
     }
 
     /// <summary>Logs each elite as the variant is applied.</summary>

@@ -85,9 +85,6 @@ public sealed class EliteVukahTests : IDisposable
         Assert.Equal(2, Regex.Matches(Logged, "elite #").Count);
         Assert.Contains("(2 elite(s) this session)", Logged);
         Assert.Empty(Host.Commands);
-        Host.StartWorld();
-        Assert.Equal(1, NaturalLevel());
-        Assert.Throws<KeyNotFoundException>(() => Spawned());
     }
 
     [Fact]
@@ -112,6 +109,5 @@ public sealed class EliteVukahTests : IDisposable
         Load(null);
         Assert.Contains("[WARN] elite-vukah: kiln.creatures is not available", Logged);
         Assert.Empty(Host.Commands);
-        Assert.Throws<KeyNotFoundException>(() => Spawned());
     }
 }

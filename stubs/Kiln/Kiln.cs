@@ -70,7 +70,6 @@ public sealed class AiValues : Dictionary<string, string>
     public string? Get(string path) => this.GetValueOrDefault(path);
 }
 
-// The two flags have no behaviour here.
 public sealed record CreatureSpawnRule(string Base, string Variant, double Chance, bool Flag1, bool Flag2);
 
 public sealed record CreatureVariantAppliedEvent(EntityId Entity, CreatureVariant Variant, bool Natural);
