@@ -32,7 +32,7 @@ public sealed class EliteVukahMod : Mod
     const string ViewRangePath = "combatCommitmentSetup.view.range";
 
     readonly List<IDisposable> _registrations = [];
-    Settings _s = new();
+    Settings _settings = new();
     /// <summary>
     /// Counts both natural and commanded elites since load.
     /// </summary>
@@ -40,7 +40,7 @@ public sealed class EliteVukahMod : Mod
 
     public override void OnLoad()
     {
-        _s = LoadSettings();
+        _settings = LoadSettings();
 
         if (!Creatures.Available)
         {
@@ -53,8 +53,8 @@ public sealed class EliteVukahMod : Mod
             Id = VariantId,
             Base = "Enemy_Vukah_Melee",
             Name = "Elite Vukah",
-            Level = _s.Level,
-            Scale = _s.Scale,
+            Level = _settings.Level,
+            Scale = _settings.Scale,
             XpFactor = 2.5f,
             DamageFactor = 1.3f,
             Resistances = { [DamageKind.Ice] = 0.5f, [DamageKind.Fire] = 0.6f },
@@ -62,30 +62,30 @@ public sealed class EliteVukahMod : Mod
             DisableFeatures = EnemyFeatures.NoMiniMapDot,
             Ai =
             {
-                [ViewRangePath] = _s.ViewRange.ToString(CultureInfo.InvariantCulture),
-                ["combatCommitmentSetup.gain.inRange.range"] = _s.AggroRange.ToString(CultureInfo.InvariantCulture),
+                [ViewRangePath] = _settings.ViewRange.ToString(CultureInfo.InvariantCulture),
+                ["combatCommitmentSetup.gain.inRange.range"] = _settings.AggroRange.ToString(CultureInfo.InvariantCulture),
                 ["combatCommitmentSetup.view.coneHalfAngle"] = "120",
             },
         }));
 
         // A zero or negative chance registers no spawn rule, so elites then come only from the
         // admin commands or the demo.
-        if (_s.Chance > 0)
+        if (_settings.Chance > 0)
         {
             _registrations.Add(Kiln.CreatureVariants.AddSpawnRule(
-                new CreatureSpawnRule("Enemy_Vukah_Melee", VariantId, _s.Chance, false, false)));
+                new CreatureSpawnRule("Enemy_Vukah_Melee", VariantId, _settings.Chance, false, false)));
         }
 
         _registrations.Add(CreatureAdminCommands.Register());
 
         // P0 renders a chance of 0.2 as about "20 %", with the exact form depending on the current
         // culture.
-        Log.Info($"elite-vukah: variant {VariantId} (level {_s.Level}, scale {_s.Scale}, " +
-                 $"view {_s.ViewRange} m), {_s.Chance:P0} of natural Vukah spawns; /creature registered");
+        Log.Info($"elite-vukah: variant {VariantId} (level {_settings.Level}, scale {_settings.Scale}, " +
+                 $"view {_settings.ViewRange} m), {_settings.Chance:P0} of natural Vukah spawns; /creature registered");
 
         // The list pattern matches only an array of exactly three numbers; any other length spawns
         // no demo. The task is not awaited, so OnLoad returns at once; a failure is logged.
-        if (_s.Demo is [var x, var y, var z])
+        if (_settings.Demo is [var x, var y, var z])
             _ = SpawnDemo(new WorldPosition(x, y, z)).ContinueWith(
                 t => Log.Warn($"elite-vukah: demo elite: {t.Exception!.InnerException!.Message}"),
                 TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);

@@ -117,10 +117,8 @@ public readonly record struct CreatureRef(EntityId Entity)
 
 public static class Creatures
 {
-    // Each creature's variant, if any.
     internal static readonly Dictionary<EntityId, CreatureVariant?> World = [];
 
-    // False where the server has no kiln.creatures; the host sets it.
     public static bool Available { get; set; } = true;
 
     public static CreatureRef Of(EntityId entity) => new(entity);
